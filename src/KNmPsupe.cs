@@ -62,14 +62,8 @@ namespace KNmPsupeBD
             }
             catch (TimeoutException err)
             {
-                // Timeouts are retried the same way here, unlike most other operations, which
-                // report a timeout without retrying.
-                this.InicializaServer();
-                var Result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (Result == null)
-                    return System.DBNull.Value;
-                else
-                    return Result;
+                // Not retried: the server may have applied the delta already.
+                throw new System.Runtime.InteropServices.COMException(err.GetType().FullName + Message);
             }
             catch (Exception err)
             {
@@ -291,8 +285,9 @@ namespace KNmPsupeBD
         {
             this.g_valueA = valueA;
             this.g_valueB = valueB;
-            // Replaces the channel without closing the previous one; any earlier session state on
-            // the server is not carried over.
+            // Aborts the previous channel and replaces it; any earlier session state on the server
+            // is not carried over.
+            if (this.com != null) ((IClientChannel)this.com).Abort();
             this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 
@@ -316,18 +311,18 @@ namespace KNmPsupeBD
             }
             catch (CommunicationException err)
             {
-                // Communication errors and timeouts do not throw here; they return 0 with the
-                // message in p_txtError and output 0. Because InicializaServer only treats 1 as
-                // failure, a reconnect whose login hits a network error continues on to the retry.
+                // Communication errors and timeouts do not throw here; they return 1, as a refused
+                // login does, with the message in p_txtError and output 0, so a reconnect whose
+                // login hits a network error stops in InicializaServer.
                 p_data_out = 0;
                 p_txtError = err.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException err)
             {
                 p_data_out = 0;
                 p_txtError = err.Message;
-                return 0;
+                return 1;
             }
             catch (Exception err)
             {
@@ -531,14 +526,8 @@ namespace KNmPsupeBD
             }
             catch (TimeoutException err)
             {
-               // Retrying after a timeout can run the statement twice if the server finished the
-               // first attempt.
-               this.InicializaServer();
-               Object[] DataIN = (object[])pDataIN;
-               Object[] DataOUT;
-               Int32 result = this.com.EjecutarSQL(DataIN, out DataOUT, out pStError);
-               pDataOUT = DataOUT;
-               return result;
+               // Not retried: the server may have run the statement already.
+               throw new System.Runtime.InteropServices.COMException(err.GetType().FullName + "  " + Message);
             }
             catch (Exception err)
             {

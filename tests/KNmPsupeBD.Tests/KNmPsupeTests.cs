@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KNmPsupeBD;
 using Xunit;
@@ -114,6 +116,26 @@ namespace KNmPsupeBD.Tests
             String error;
             Assert.Equal(1, cliente.EjecutarSQL(new Object[] { "SELECT * FROM NINGUNA" }, out filas, out error));
             Assert.Contains("NINGUNA", error);
+        }
+
+        [Fact]
+        public void A_timed_out_EjecutarSQL_or_AS_ApplyUpdates_is_reported_and_not_sent_again()
+        {
+            KNmPsupe cliente = Conectar(this.puerto);
+            Sql(cliente, "CREATE TABLE NUMEROS AS WITH RECURSIVE N(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM N WHERE X < 17000) SELECT X FROM N");
+            // Each insert into LENTA keeps the server busy for seconds, far past the 300 ms the client waits.
+            Sql(cliente, "CREATE TABLE LENTA (CODIGO)");
+            Sql(cliente, "CREATE TRIGGER LENTA_INSERT AFTER INSERT ON LENTA BEGIN SELECT count(*) FROM NUMEROS A, NUMEROS B; END");
+            FieldInfo canal = typeof(KNmPsupe).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((IContextChannel)canal.GetValue(cliente)).OperationTimeout = TimeSpan.FromMilliseconds(300);
+            Object filas;
+            String error;
+            Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => cliente.EjecutarSQL(new Object[] { "INSERT INTO LENTA VALUES (1)" }, out filas, out error)).Message);
+            cliente = Conectar(this.puerto);
+            ((IContextChannel)canal.GetValue(cliente)).OperationTimeout = TimeSpan.FromMilliseconds(300);
+            Int32 errores;
+            Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => cliente.AS_ApplyUpdates("LENTA", new Object[] { new Object[] { 2 } }, 0, out errores, ref this.dueno)).Message);
+            Assert.Equal(new Object[] { new Object[] { 1L }, new Object[] { 2L } }, Sql(Conectar(this.puerto), "SELECT CODIGO FROM LENTA ORDER BY CODIGO"));
         }
 
         [Fact]
