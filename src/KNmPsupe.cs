@@ -54,7 +54,7 @@ namespace KNmPsupeBD
                 // Channel failed: rebuild it, log in again with the saved payload, then retry
                 // once; a second failure is not caught here and reaches the caller unwrapped.
                 this.InicializaServer();
-                ;var Result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                var Result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (Result == null)
                     return System.DBNull.Value;
                 else
@@ -453,8 +453,7 @@ namespace KNmPsupeBD
             try
             {
                 Object[] DataIN = (object[])pDataIN;
-                Int32 result = this.com.GenerarRMT(DataIN);
-                return result;
+                return this.com.GenerarRMT(DataIN);
             }
             catch (FaultException err)
             {
