@@ -77,10 +77,9 @@ namespace KNmPsupeBD
             if (CommandText == null) CommandText = "";
             if (Params is DBNull) Params = "";
             object[] pParams;
-            // The DBNull test is redundant after the line above; any non-array value, including
-            // the empty string, is wrapped in a one-element array because the service contract
-            // takes object[].
-            if (Params is object[] && !(Params is DBNull))
+            // Any non-array value, including the empty string, is wrapped in a one-element array
+            // because the service contract takes object[].
+            if (Params is object[])
             {
                 pParams = (object[])Params;
             }
@@ -263,7 +262,7 @@ namespace KNmPsupeBD
         }
 
         #endregion
-        #region IKNmPsupeBD Members
+        #region IKNmPsupe Members
 
         /// <summary>
         /// Reopens the session: rebuilds the channel from the saved address values and repeats the
